@@ -698,6 +698,7 @@ namespace BELROREN.Web.UI.WebControls
                 newItem["MB_UserEmail"] = MasterMail;
                 newItem["MB_User"] = 0;
                 newItem["MB_MasterBlogID"] = 0;
+                newItem["MB_Identifier"] = Identifier1;
                 // Stores the full request Url of the page that created the entry, query string
                 // included. Later visits only change the address, so the URL from the first visit
                 // stays.
@@ -818,7 +819,7 @@ namespace BELROREN.Web.UI.WebControls
             // for the client script. Normal users can post only when NormalUserCanPost is true.
             // Master users can post only when AllowMasterToPost is true. Any other user type can
             // always post.
-            if (!((UserType != MicroBlogUserType.Normal || NormalUserCanPost) && (UserType != MicroBlogUserType.Master || AllowMasterToPost)))
+            if (!((UserType != MicroBlogUserType.NormalUser || NormalUserCanPost) && (UserType != MicroBlogUserType.Master || AllowMasterToPost)))
             {
                 ObjTable.Style.Add("display", "none");
             }

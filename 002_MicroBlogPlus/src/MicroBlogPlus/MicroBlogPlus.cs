@@ -83,17 +83,17 @@ namespace MicroBlogPlus.MicroBlogPlus
                         }
 
                         // display microblog
-                        CreateMicroBlog(MicroBlogType.Classic);
+                        CreateMicroBlog(MicroBlogType.MicroBlog);
                     }
                     else
                     {
-                        err.Text = MicroBlogWebPart.err; // Fill error message
+                        err.Text = base.err; // Fill error message
                         Controls.Add(err);
                     }
                 }
                 else
                 {
-                    err.Text = MicroBlogWebPart.err; // Fill error message
+                    err.Text = base.err; // Fill error message
                     Controls.Add(err);
                 }
             }
