@@ -1,0 +1,4 @@
+using System.Web.UI;
+
+[assembly: WebResource("MicroBlogPlus.SPMicroBlog.js", "text/javascript")]
+[assembly: WebResource("MicroBlogPlus.MicroBlog.css", "text/css")]
