@@ -5,7 +5,7 @@ using System.Configuration;
 namespace Microsoft.SharePoint.Administration
 {
     /// <summary>The host's configuration: SharePoint.BuildVersion, SharePoint.OutboundMailServer,
-    /// SharePoint.OutboundMailSender and SharePoint.ResourcesFolder.</summary>
+    /// SharePoint.OutboundMailSender and SharePoint.ResourcesFolder (relative to the application's folder).</summary>
     internal static class HostSettings
     {
         public static string Get(string name) { return ConfigurationManager.AppSettings["SharePoint." + name]; }
