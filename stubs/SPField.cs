@@ -7,7 +7,7 @@ using System.Linq;
 
 namespace Microsoft.SharePoint
 {
-    public enum SPFieldType { Counter, Text, Note, Integer, Number, Boolean, DateTime, URL, User }
+    public enum SPFieldType { Counter, Text, Note, Integer, Boolean, DateTime, URL, User }
 
     public class SPField
     {
@@ -38,7 +38,6 @@ namespace Microsoft.SharePoint
             {
                 case SPFieldType.Counter:
                 case SPFieldType.Integer: return System.Convert.ToInt32(value, CultureInfo.InvariantCulture);
-                case SPFieldType.Number: return System.Convert.ToDouble(value, CultureInfo.InvariantCulture);
                 case SPFieldType.Boolean:
                     string text = value as string;
                     return text != null ? (text == "1" || text.Equals("true", StringComparison.OrdinalIgnoreCase)) : System.Convert.ToBoolean(value, CultureInfo.InvariantCulture);

@@ -8,7 +8,7 @@ using System.Xml.Linq;
 
 namespace Microsoft.SharePoint
 {
-    public enum SPListTemplateType { GenericList = 100, CustomGrid = 120 }
+    public enum SPListTemplateType { CustomGrid = 120 }
 
     public class SPListCollection : IEnumerable
     {
@@ -35,7 +35,6 @@ namespace Microsoft.SharePoint
             }
         }
 
-        public int Count { get { return lists.Count; } }
         public IEnumerator GetEnumerator() { return lists.ToList().GetEnumerator(); }
     }
 
@@ -67,7 +66,6 @@ namespace Microsoft.SharePoint
         public SPFieldCollection Fields { get; private set; }
         public SPViewCollection Views { get; private set; }
         public SPEventReceiverDefinitionCollection EventReceivers { get; private set; }
-        public int ItemCount { get { return items.Count; } }
 
         public SPListItemCollection Items { get { return new SPListItemCollection(this, items.ToList()); } }
 

@@ -179,7 +179,6 @@ namespace Microsoft.SharePoint
         private readonly SPUserCollection users = new SPUserCollection();
         internal SPGroup(SPSite.SiteData site, string name) { users.site = site; LoginName = name; }
 
-        public string Name { get { return LoginName; } }
         public string LoginName { get; private set; }
         public SPUserCollection Users { get { return users; } }
         public void AddUser(SPUser user) { users.AddExisting(user); }

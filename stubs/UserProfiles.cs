@@ -14,7 +14,7 @@ namespace Microsoft.Office.Server.UserProfiles
         public UserProfile GetUserProfile(string accountName)
         {
             SPUser user = context.Site.RootWeb.SiteUsers[accountName];
-            return new UserProfile(new Dictionary<string, object> { { "AccountName", user.LoginName }, { "PreferredName", user.Name }, { "WorkEmail", user.Email } });
+            return new UserProfile(new Dictionary<string, object> { { "WorkEmail", user.Email } });
         }
     }
 

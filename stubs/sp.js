@@ -30,8 +30,6 @@ SP.ListItem.prototype = {
 
 SP.ListItemCollection = function (items) { this._items = items || []; };
 SP.ListItemCollection.prototype = {
-    get_count: function () { return this._items.length; },
-    itemAt: function (i) { return this._items[i]; },
     getEnumerator: function () {
         var items = this._items, i = -1;
         return { moveNext: function () { return ++i < items.length; }, get_current: function () { return items[i]; } };
