@@ -22,6 +22,28 @@ async function page(user, file = "Default.aspx") {
     return p;
 }
 
+async function ready(p) {
+    await p.waitForFunction(() => window.$find && $find(document.querySelector(".GALVEVIK_MicroBlogHeader").id));
+}
+
+// Shares a new discussion and gives back its entry.
+async function post(p, text) {
+    await ready(p);
+    await p.fill("textarea.GALVEVIK_MicroBlogHeaderTXT", text);
+    await p.click("input.GALVEVIK_MicroBlogButton");
+    const entry = p.locator(".GALVEVIK_MicroBlogEntry", { hasText: text }).first();
+    await entry.waitFor();
+    return entry;
+}
+
+// A list's rows as the client API's handler gives them.
+async function rows(list, field, value) {
+    const body = { actions: [{ id: 1, action: "query", list,
+        viewXml: `<Where><Eq><FieldRef Name="${field}"/><Value Type="Integer">${value}</Value></Eq></Where>` }] };
+    const answer = await fetch(`${site}/_vti_bin/client.svc/ProcessQuery?user=alice`, { method: "POST", body: JSON.stringify(body) });
+    return (await answer.json())["1"];
+}
+
 function mailsTo(address) {
     return fs.readdirSync(mailFolder).map(f => fs.readFileSync(path.join(mailFolder, f), "utf8"))
         .filter(m => new RegExp("^To: .*" + address.replace(/\./g, "\\."), "m").test(m));
@@ -68,4 +90,103 @@ test("sharing a post shows it and mails the moderator and a notify-me user; an e
 
     assert.equal(mailsTo("moderator@example.com").filter(m => m.includes(text)).length, 1);
     assert.equal(mailsTo("carol@example.com").filter(m => m.includes(text) && m.includes("Subject: New Blog Post")).length, 1);
+});
+
+test("a reply by a second user shows under its discussion and mails the discussion's follower", async () => {
+    const alice = await page("alice");
+    const text = "Who joins the walk? " + Date.now();
+    const discussion = await post(alice, text);
+    await discussion.locator("a", { hasText: /^Like it$/ }).click();
+    await discussion.locator(".GALVEVIK_FollowLine", { hasText: "You like this" }).waitFor();
+
+    const bob = await page("bob");
+    await ready(bob);
+    const entry = bob.locator(".GALVEVIK_MicroBlogEntry", { hasText: text });
+    await entry.locator("a", { hasText: "Send" }).click();
+    await entry.locator("textarea.GALVEVIK_MicroBlogReplyTXT").fill("I do " + text);
+    await entry.locator("input[value=Sub]").click();
+    await entry.locator(".GALVEVIK_MicroBlogSubEntry", { hasText: "I do" }).waitFor();
+    assert.match(await entry.locator(".GALVEVIK_MicroBlogSubEntry").innerText(), /Bob Brown/);
+    assert.equal(await entry.locator("textarea.GALVEVIK_MicroBlogReplyTXT").count(), 0);
+    assert.equal(mailsTo("alice@example.com").filter(m => m.includes("I do " + text) && m.includes("Subject: New Blog Post")).length, 1);
+
+    for (const more of ["Me too", "And me"]) {
+        await entry.locator("a", { hasText: "Send" }).click();
+        await entry.locator("textarea.GALVEVIK_MicroBlogReplyTXT").fill(more);
+        await entry.locator("input[value=Sub]").click();
+        await entry.locator(".GALVEVIK_MicroBlogSubEntry", { hasText: more }).waitFor();
+    }
+    assert.equal((await entry.locator(".GALVEVIK_ReplyHeader").innerText()).trim(), "2 of 3 replies View all 3 replies");
+    assert.match(await entry.locator(".GALVEVIK_MicroBlogSubEntry").first().innerText(), /Me too/);
+    await entry.locator("a", { hasText: "View all 3 replies" }).click();
+    assert.equal(await entry.locator(".GALVEVIK_MicroBlogSubEntry").count(), 3);
+    await entry.locator("a", { hasText: "Recent replies only" }).click();
+    assert.equal(await entry.locator(".GALVEVIK_MicroBlogSubEntry").count(), 2);
+});
+
+test("following and unfollowing changes the line and the follower row", async () => {
+    const bob = await page("bob");
+    const text = "Follow me " + Date.now();
+    const mine = await post(bob, text);
+    const id = Number(await mine.getAttribute("data-id"));
+    await mine.locator("a", { hasText: /^Like it$/ }).click();
+    await mine.locator(".GALVEVIK_FollowLine", { hasText: "You like this" }).waitFor();
+
+    const carol = await page("carol");
+    await ready(carol);
+    const entry = carol.locator(".GALVEVIK_MicroBlogEntry", { hasText: text });
+    assert.equal(await entry.locator(".GALVEVIK_FollowLine").innerText(), "1 others like this");
+    await entry.locator("a", { hasText: "People who like it" }).click();
+    assert.match(await entry.locator(".GALVEVIK_Followers").innerText(), /Bob Brown\s+Close/);
+    await entry.locator("a", { hasText: /^Like it$/ }).click();
+    await entry.locator(".GALVEVIK_FollowLine", { hasText: "You and 1 others like this" }).waitFor();
+    assert.equal((await rows("MicroBlogFollowers", "MB_MasterBlogID", id)).length, 2);
+    await entry.locator("a", { hasText: "Don't like it" }).click();
+    await entry.locator("a", { hasText: /^Like it$/ }).waitFor();
+    assert.equal(await entry.locator(".GALVEVIK_FollowLine").innerText(), "1 others like this");
+    assert.deepEqual((await rows("MicroBlogFollowers", "MB_MasterBlogID", id)).map(r => r.MB_UserEmail), ["bob@example.com"]);
+});
+
+test("a vote moves the rating once per user", async () => {
+    const alice = await page("alice");
+    const text = "Rate me " + Date.now();
+    const entry = await post(alice, text);
+    const id = Number(await entry.getAttribute("data-id"));
+    await entry.locator("a:has(img[alt=VoteUp])").click();
+    await entry.locator("img[src$='vote_up_active.png']").waitFor();
+    assert.equal(await entry.locator(".GALVEVIK_RatingSum").innerText(), "1");
+    assert.equal(await entry.locator("a:has(img.GALVEVIK_Vote)").count(), 0);
+    await alice.evaluate(id => $find(document.querySelector(".GALVEVIK_MicroBlogHeader").id).Vote(id, 1), id);
+
+    const bob = await page("bob");
+    await ready(bob);
+    const seen = bob.locator(".GALVEVIK_MicroBlogEntry", { hasText: text });
+    await seen.locator("a:has(img[alt=VoteDown])").click();
+    await seen.locator("img[src$='vote_down_active.png']").waitFor();
+    assert.equal(await seen.locator(".GALVEVIK_RatingSum").innerText(), "0");
+    assert.equal((await rows("MicroBlogRating", "MB_BlogID", id)).length, 2);
+});
+
+test("with more than StartEntriesCount discussions the ShowMoreText link shows the next ones", async () => {
+    const carol = await page("carol");
+    for (let i = 0; i < 4; i++) await post(carol, `Discussion ${i} ${Date.now()}`);
+    const entries = carol.locator(".GALVEVIK_Container > .GALVEVIK_MicroBlogEntry");
+    assert.equal(await entries.count(), 3);
+    await carol.click("a:has-text('Show more')");
+    assert.equal(await entries.count(), 6);
+    await carol.click("a:has-text('Recent Discussion')");
+    assert.equal(await entries.count(), 3);
+});
+
+test("a chosen picture ends up in the saved message", async () => {
+    const bob = await page("bob");
+    await ready(bob);
+    const png = Buffer.from("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mP8z8DwHwAFBQIAX8jx0gAAAABJRU5ErkJggg==", "base64");
+    await bob.setInputFiles("input[type=file]", { name: "dot.png", mimeType: "image/png", buffer: png });
+    await bob.waitForFunction(() => document.querySelector("img[id$=imagePreview]").src.startsWith("data:image/png"));
+    const text = "A picture " + Date.now();
+    const entry = await post(bob, text);
+    assert.equal(await entry.locator(".GALVEVIK_MicroBlogImage img[src^='data:image/png']").count(), 1);
+    assert.match(await bob.locator("img[id$=imagePreview]").getAttribute("src"), /cam\.png$/);
+    assert.equal(mailsTo("moderator@example.com").filter(m => m.includes(text + " (Message includes a picture)")).length, 1);
 });
