@@ -159,9 +159,6 @@ BELROREN.Web.UI.WebControls.MicroBlog = function (element) {
 
         ShowRecent: function () {
             this._shown = this._StartEntriesCount;
-            this._forms = {};
-            this._allReplies = {};
-            this._followersOpen = {};
             this.Show();
         },
 
@@ -294,13 +291,13 @@ BELROREN.Web.UI.WebControls.MicroBlog = function (element) {
 
         // Both vote arrows and the entry's rating; the user's own vote shows active, and a second vote isn't taken.
         RatingBar: function (entry) {
-            var id = entry.get_id(), vote = this.VoteOf(id), value = vote ? Number(vote.get_item("Title")) : 0;
-            var arrow = function (path, active, delta, self) {
-                var img = "<img class=\"GALVEVIK_Vote\" src=\"" + html(active ? self["_" + path + "Active"] : self["_" + path]) + "\" alt=\"" + path + "\"/>";
+            var self = this, id = entry.get_id(), vote = this.VoteOf(id), value = vote ? Number(vote.get_item("Title")) : 0;
+            var arrow = function (path, active, delta) {
+                var img = "<img class=\"GALVEVIK_Vote\" src=\"" + html(self["_" + path + (active ? "Active" : "")]) + "\" alt=\"" + path + "\"/>";
                 return vote ? img : self.Link("Vote(" + id + "," + delta + ")", img);
             };
-            return "<span class=\"GALVEVIK_Rating\">" + arrow("VoteUp", value > 0, 1, this) + " <span class=\"GALVEVIK_RatingSum\">" +
-                (entry.get_item("MB_Rating") || 0) + "</span> " + arrow("VoteDown", value < 0, -1, this) + "</span>";
+            return "<span class=\"GALVEVIK_Rating\">" + arrow("VoteUp", value > 0, 1) + " <span class=\"GALVEVIK_RatingSum\">" +
+                (entry.get_item("MB_Rating") || 0) + "</span> " + arrow("VoteDown", value < 0, -1) + "</span>";
         },
 
         VoteOf: function (id) {

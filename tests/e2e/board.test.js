@@ -102,20 +102,19 @@ test("a reply by a second user shows under its discussion and mails the discussi
     const bob = await page("bob");
     await ready(bob);
     const entry = bob.locator(".GALVEVIK_MicroBlogEntry", { hasText: text });
-    await entry.locator("a", { hasText: "Send" }).click();
-    await entry.locator("textarea.GALVEVIK_MicroBlogReplyTXT").fill("I do " + text);
-    await entry.locator("input[value=Sub]").click();
-    await entry.locator(".GALVEVIK_MicroBlogSubEntry", { hasText: "I do" }).waitFor();
+    const reply = async message => {
+        await entry.locator("a", { hasText: "Send" }).click();
+        await entry.locator("textarea.GALVEVIK_MicroBlogReplyTXT").fill(message);
+        await entry.locator("input[value=Sub]").click();
+        await entry.locator(".GALVEVIK_MicroBlogSubEntry", { hasText: message }).waitFor();
+    };
+    await reply("I do " + text);
     assert.match(await entry.locator(".GALVEVIK_MicroBlogSubEntry").innerText(), /Bob Brown/);
     assert.equal(await entry.locator("textarea.GALVEVIK_MicroBlogReplyTXT").count(), 0);
     assert.equal(mailsTo("alice@example.com").filter(m => m.includes("I do " + text) && m.includes("Subject: New Blog Post")).length, 1);
 
-    for (const more of ["Me too", "And me"]) {
-        await entry.locator("a", { hasText: "Send" }).click();
-        await entry.locator("textarea.GALVEVIK_MicroBlogReplyTXT").fill(more);
-        await entry.locator("input[value=Sub]").click();
-        await entry.locator(".GALVEVIK_MicroBlogSubEntry", { hasText: more }).waitFor();
-    }
+    await reply("Me too");
+    await reply("And me");
     assert.equal((await entry.locator(".GALVEVIK_ReplyHeader").innerText()).trim(), "2 of 3 replies View all 3 replies");
     assert.match(await entry.locator(".GALVEVIK_MicroBlogSubEntry").first().innerText(), /Me too/);
     await entry.locator("a", { hasText: "View all 3 replies" }).click();
