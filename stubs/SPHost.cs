@@ -11,7 +11,8 @@ using System.Web.Script.Serialization;
 namespace Microsoft.SharePoint
 {
     /// <summary>Opens the site of the request's host, with the users ("login|Name|mail;...") and groups
-    /// ("Group:login,login;...") of the SharePoint.Users and SharePoint.Groups settings, and signs in the user that
+    /// ("Group:login,login;...") of the SharePoint.Users and SharePoint.Groups settings, the site collection
+    /// administrators ("login,login") of SharePoint.SiteAdmins, and signs in the user that
     /// the `user` query parameter names, kept in a cookie (an empty or unknown name: anonymous).</summary>
     public class SPRequestModule : IHttpModule
     {
@@ -46,6 +47,10 @@ namespace Microsoft.SharePoint
                 string[] parts = entry.Split(':');
                 web.SiteGroups.Add(parts[0].Trim(), null, null, "");
                 foreach (string login in parts[1].Split(',')) web.SiteGroups[parts[0].Trim()].AddUser(web.SiteUsers[login.Trim()]);
+            }
+            foreach (string login in (ConfigurationManager.AppSettings["SharePoint.SiteAdmins"] ?? "").Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries))
+            {
+                web.SiteUsers[login.Trim()].IsSiteAdmin = true;
             }
         }
 

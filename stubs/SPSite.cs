@@ -12,10 +12,11 @@ namespace Microsoft.SharePoint
     {
         private static readonly List<SiteData> sites = new List<SiteData>();
         internal readonly SiteData data;
+        private readonly string url;
 
         public SPSite(string requestUrl)
         {
-            string url = requestUrl.TrimEnd('/');
+            url = requestUrl.TrimEnd('/');
             lock (sites)
             {
                 data = sites.Where(s => url.Equals(s.Url, StringComparison.OrdinalIgnoreCase) || url.StartsWith(s.Url + "/", StringComparison.OrdinalIgnoreCase))
@@ -32,6 +33,8 @@ namespace Microsoft.SharePoint
         public SPWeb RootWeb { get { return data.RootWeb; } }
         public SPWebCollection AllWebs { get { return data.Webs; } }
         public SPWebApplication WebApplication { get { return new SPWebApplication(); } }
+        /// <summary>The web at the URL this site was opened with.</summary>
+        public SPWeb OpenWeb() { return AllWebs[url.Substring(data.Url.Length)]; }
         public void Dispose() { }
 
         internal class SiteData
@@ -113,6 +116,7 @@ namespace Microsoft.SharePoint
 
         /// <summary>The signed-in user of the current request, null for anonymous.</summary>
         public SPUser CurrentUser { get { return SPContext.Current == null ? null : SPContext.Current.User; } }
+        public bool UserIsSiteAdmin { get { return CurrentUser != null && CurrentUser.IsSiteAdmin; } }
 
         public void Update() { }
         public void Dispose() { }
@@ -126,6 +130,7 @@ namespace Microsoft.SharePoint
         public string Name { get; internal set; }
         public string LoginName { get; internal set; }
         public string Email { get; internal set; }
+        public bool IsSiteAdmin { get; set; }
 
         /// <summary>The site groups this user belongs to.</summary>
         public SPGroupCollection Groups

@@ -41,6 +41,7 @@ namespace MicroBlog.Tests
             SPWeb web = NewSite("alice", "bob");
             new Board(Request(web, "alice")).EnsureLists();
             new BoardControl { Identifier1 = "board1", MasterMail = "moderator@corp.example" }.CheckMasterMail();
+            Follow(web, -1, null, "board1");
             Follow(web, -1, "notify@corp.example", "board1");
             Follow(web, -1, "elsewhere@corp.example", "board2");
             int discussion = Post(web, 0, "Hello", "board1");

@@ -23,7 +23,7 @@ namespace MicroBlogPlus
           
 
             // get follower list
-            using (SPWeb web = properties.Web)
+            SPWeb web = properties.Web;
             {
                 SPList list = web.Lists["MicroBlogFollowers"];
                 SPQuery query = new SPQuery();
@@ -34,7 +34,7 @@ namespace MicroBlogPlus
                 if (items.Count == 1)
                 {
                     SPListItem item = items[0];
-                    string email = ((SPItem)item)["MB_UserEmail"].ToString();
+                    string email = Convert.ToString(((SPItem)item)["MB_UserEmail"]);
                     if (!string.IsNullOrEmpty(email))
                     {
                         string body = this.GetTemplate(properties, item, MessageType.Master);
@@ -50,7 +50,7 @@ namespace MicroBlogPlus
                 {
                     foreach (SPListItem item in items)
                     {
-                        string email = ((SPItem)item)["MB_UserEmail"].ToString();
+                        string email = Convert.ToString(((SPItem)item)["MB_UserEmail"]);
                         if (!string.IsNullOrEmpty(email))
                         {
                             string body = this.GetTemplate(properties, item, MessageType.Follower);
@@ -73,7 +73,7 @@ namespace MicroBlogPlus
                     {
                         foreach (SPListItem item in items)
                         {
-                            string email = ((SPItem)item)["MB_UserEmail"].ToString();
+                            string email = Convert.ToString(((SPItem)item)["MB_UserEmail"]);
                             if (!string.IsNullOrEmpty(email))
                             {
                                 string body = this.GetTemplate(properties, item, MessageType.Follower);

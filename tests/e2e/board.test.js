@@ -55,6 +55,19 @@ test("the board renders for a signed-in user", async () => {
     assert.match(html, /140 left/);
     assert.match(html, /id="GALVEVIK_Notifier"/);
     assert.match(html, /\$create\(BELROREN\.Web\.UI\.WebControls\.MicroBlog/);
+    assert.match(html, /class="GALVEVIK_MicroBlogHeaderText">&nbsp;GALVEVIK Micro Blog Plus/);
+    assert.doesNotMatch(html, /GALVEVIK_MicroBlogHeaderText \{display: none/);
+});
+
+test("?generate=N makes N discussions with a reply each for a site administrator only", async () => {
+    const generated = async () => (await rows("MicroBlog", "MB_Identifier_2", 2)).filter(r => r.Title === "test").length;
+    const before = await generated();
+    const refused = await (await fetch(`${site}/Default.aspx?user=bob&generate=2`)).text();
+    assert.doesNotMatch(refused, /generated/);
+    assert.equal(await generated(), before);
+    const made = await (await fetch(`${site}/Default.aspx?user=alice&generate=2`)).text();
+    assert.match(made, /2entries \(with subentries\) generated\. Totally 4/);
+    assert.equal(await generated(), before + 4);
 });
 
 test("without an identifier only the setup hint shows, and a missing view gives the invalid-view text", async () => {

@@ -27,7 +27,7 @@ namespace MicroBlogPlus.MicroBlogPlus
                 Controls.Add(new LiteralControl("<style>"+Css+"</style>"));
             }
 
-            if (!string.IsNullOrEmpty(MicroBlogTitle) || MicroBlogTitle == " ")
+            if (string.IsNullOrEmpty(MicroBlogTitle) || MicroBlogTitle == " ")
             {
                 Controls.Add(new LiteralControl("<style>.GALVEVIK_MicroBlogHeaderText {display: none !Important;}</style>"));
             }
@@ -53,8 +53,8 @@ namespace MicroBlogPlus.MicroBlogPlus
                 Page.ClientScript.RegisterClientScriptInclude("JQuery", "https://ajax.googleapis.com/ajax/libs/jquery/1.10.2/jquery.min.js");
             }
 
-            //No output for generate calls
-            if (Convert.ToInt32(Page.Request.QueryString["generate"]) <= 0 || string.IsNullOrEmpty(Page.Request.QueryString["generate"]))
+            //No output for generate calls; only a site collection administrator may generate
+            if (Convert.ToInt32(Page.Request.QueryString["generate"]) <= 0 || string.IsNullOrEmpty(Page.Request.QueryString["generate"]) || !SPContext.Current.Web.UserIsSiteAdmin)
             {
 
                 // initialize
@@ -137,7 +137,7 @@ namespace MicroBlogPlus.MicroBlogPlus
                     newSubItem.Update();
                 }
 
-                sp.AllowUnsafeUpdates = true;
+                sp.AllowUnsafeUpdates = false;
                 int totalEntries = Convert.ToInt32(Page.Request.QueryString["generate"]) * 2;
                 Controls.Add(new LiteralControl(Page.Request.QueryString["generate"] + "entries (with subentries) generated. Totally "+totalEntries));
             }
@@ -158,7 +158,9 @@ namespace MicroBlogPlus.MicroBlogPlus
 
         protected void InitializeMailEventReceiver()
         {
-            SPWeb web = SPContext.Current.Web;
+            // runs elevated: a web opened here has the elevated rights, the context web keeps the user's
+            using SPSite site = new SPSite(SPContext.Current.Web.Url);
+            using SPWeb web = site.OpenWeb();
             SPList list = web.Lists["MicroBlog"];
             web.AllowUnsafeUpdates = true;
             if (list != null)
