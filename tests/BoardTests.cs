@@ -21,6 +21,37 @@ namespace MicroBlog.Tests
             Assert.Equal(User(web, "bob").ID.ToString(), board.Identifier("[Params.CurrentUserID]"));
             Assert.Equal("id-abc-", board.Identifier("id-[Params.x]-[Params.missing]"));
             Assert.Equal("/Default.aspx-7", board.Identifier("[Blog.room]"));
+
+            // A substituted value is not expanded again.
+            board = new Board(Request(web, "bob", "x=[Params.y]&y=1&room=[Blog.y]"));
+            Assert.Equal("[Params.y]-/Default.aspx-[Blog.y]", board.Identifier("[Params.x]-[Blog.room]"));
+
+            board = new Board(Request(web, null, "x=abc"));
+            Assert.Equal("0-abc", board.Identifier("[Params.CurrentUserID]-[Params.x]"));
+        }
+
+        [Fact]
+        public void UserSampleShowsEncodedValuesToASiteAdministratorOnly()
+        {
+            SPWeb web = NewSite("alice", "bob");
+            SPListItem profile = web.SiteUserInfoList.GetItemById(User(web, "bob").ID);
+            profile["FirstName"] = "<b>Eve</b>";
+            profile.Update();
+            User(web, "alice").IsSiteAdmin = true;
+
+            string sample = new Board(Request(web, "alice", "ShowUserInformationListSample=1")).Diagnostics();
+            Assert.Contains("&lt;b&gt;Eve&lt;/b&gt;", sample);
+            Assert.DoesNotContain("<b>Eve</b>", sample);
+
+            Assert.DoesNotContain("Eve", new Board(Request(web, "bob", "ShowUserInformationListSample=1")).Diagnostics());
+        }
+
+        [Fact]
+        public void CountdownHandlerKeepsAnApostropheOfThePlaceholderInItsString()
+        {
+            Request(NewSite("alice"), "alice");
+            string handler = new BoardControl { PostMaxChars = 140, EmptyBoxText = "What's new?" }.CountdownHandler();
+            Assert.EndsWith(".CheckMax(140, 'What\\u0027s new?')", handler);
         }
 
         [Fact]
@@ -75,8 +106,21 @@ namespace MicroBlog.Tests
             new BoardControl { Identifier1 = "board1", MasterMail = "second@corp.example" }.CheckMasterMail();
             Assert.Equal("second@corp.example", followers.Items.Cast<SPListItem>().Single()["MB_UserEmail"]);
 
+            // Another board keeps its own owner row.
+            new BoardControl { Identifier1 = "board2", MasterMail = "other@corp.example" }.CheckMasterMail();
+            Assert.Equal("second@corp.example", followers.Items.Cast<SPListItem>().Single(r => (string)r["MB_Identifier"] == "board1")["MB_UserEmail"]);
+
+            // A duplicated owner row, e.g. from two concurrent first visits, is used, not added to.
+            SPListItem duplicate = followers.AddItem();
+            duplicate["MB_MasterBlogID"] = 0;
+            duplicate["MB_Identifier"] = "board1";
+            duplicate.Update();
+            new BoardControl { Identifier1 = "board1", MasterMail = "second@corp.example" }.CheckMasterMail();
+            Assert.Equal(3, followers.Items.Count);
+
             new BoardControl { Identifier1 = "board1", MasterMail = "" }.CheckMasterMail();
-            Assert.Equal(0, followers.Items.Count);
+            new BoardControl { Identifier1 = "board1", MasterMail = "" }.CheckMasterMail();
+            Assert.Equal("board2", followers.Items.Cast<SPListItem>().Single()["MB_Identifier"]);
         }
 
         [Fact]
@@ -94,6 +138,7 @@ namespace MicroBlog.Tests
             Assert.Equal(MicroBlogUserType.Master, typeOf("alice"));
             Assert.Equal(MicroBlogUserType.Participant, typeOf("bob"));
             Assert.Equal(MicroBlogUserType.NormalUser, typeOf("carol"));
+            Assert.Equal(MicroBlogUserType.NormalUser, typeOf(null));
         }
 
         [Fact]

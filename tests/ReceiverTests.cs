@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using BELROREN.Web.UI.WebControls;
 using Microsoft.SharePoint;
 using Xunit;
@@ -102,10 +103,11 @@ namespace MicroBlog.Tests
             Request(web, "alice");
             Post(web, discussion, "Answer", "board1");
 
-            Assert.Equal(2, MailsTo("bob@corp.example").Length);
-            Assert.Equal(2, MailsTo("carol@corp.example").Length);
-            Assert.Equal(2, MailsTo("dave@corp.example").Length);
-            Assert.Equal(6, Mails().Length);
+            Assert.Single(MailsTo("bob@corp.example"));
+            Assert.Single(MailsTo("carol@corp.example"));
+            Assert.Single(MailsTo("dave@corp.example"));
+            Assert.Equal(3, Mails().Length);
+            Assert.Equal("Bob", mail.Items.Cast<SPListItem>().First()["Title"]);
             Assert.Contains("New posting in MicroForum by Alice", MailsTo("dave@corp.example")[0]);
             Assert.Contains("Answer", MailsTo("dave@corp.example")[0]);
         }

@@ -669,14 +669,14 @@ namespace BELROREN.Web.UI.WebControls
             web.AllowUnsafeUpdates = true;
             // Owner rows are told apart from ordinary follower rows only by MasterBlogID 0. Rows
             // for real boards must never use 0 here, or they would be taken for the owner entry.
-            query.Query = "<Where><Eq><FieldRef Name=\"MB_MasterBlogID\"/><Value Type=\"Integer\">0</Value></Eq></Where>";
+            // Each board has its own owner row, found by its identifier.
+            query.Query = "<Where><And><Eq><FieldRef Name=\"MB_MasterBlogID\"/><Value Type=\"Integer\">0</Value></Eq><Eq><FieldRef Name=\"MB_Identifier\"/><Value Type=\"Text\">" + System.Security.SecurityElement.Escape(Identifier1) + "</Value></Eq></And></Where>";
 
 
             SPListItemCollection items = list.GetItems(query);
 
-            // Count is compared to exactly 1, not greater than 0. Duplicates therefore fall into
-            // the "not exists" branches.
-            if (items.Count == 1)
+            // Duplicates, e.g. from two concurrent first visits, count as existing; the first is used.
+            if (items.Count > 0)
             {
                 Exists = true;
             }
@@ -726,12 +726,9 @@ namespace BELROREN.Web.UI.WebControls
             }
             else
             {
-                // The SPSite is disposed when the using block ends. The SPWeb from AllWebs is
-                // returned after that and is never disposed here.
-                using(SPSite site = new SPSite(SPContext.Current.Web.Url))
-                {
-                    return site.AllWebs[this.ListAccessLink];
-                }
+                // The web is opened from the context site, which SharePoint closes with the
+                // webs it opened when the request ends.
+                return SPContext.Current.Site.AllWebs[this.ListAccessLink];
             }
 
         }
@@ -783,11 +780,11 @@ namespace BELROREN.Web.UI.WebControls
             if (PostMaxChars > 0)
             {
                 // The same check is wired to keydown, keyup and paste so that typing and pasting
-                // both update the count. EmptyBoxText is placed inside single quotes without
-                // escaping, so a text with an apostrophe breaks this handler.
-                TxtHeader.Attributes.Add("onkeydown", "$find('" + this.ClientID + "').CheckMax(" + PostMaxChars + ", '" + EmptyBoxText + "')");
-                TxtHeader.Attributes.Add("onkeyup", "$find('" + this.ClientID + "').CheckMax(" + PostMaxChars + ", '" + EmptyBoxText + "')");
-                TxtHeader.Attributes.Add("onpaste", "$find('" + this.ClientID + "').CheckMax(" + PostMaxChars + ", '" + EmptyBoxText + "')");
+                // both update the count. EmptyBoxText is escaped for the single-quoted script
+                // string.
+                TxtHeader.Attributes.Add("onkeydown", "$find('" + this.ClientID + "').CheckMax(" + PostMaxChars + ", '" + HttpUtility.JavaScriptStringEncode(EmptyBoxText) + "')");
+                TxtHeader.Attributes.Add("onkeyup", "$find('" + this.ClientID + "').CheckMax(" + PostMaxChars + ", '" + HttpUtility.JavaScriptStringEncode(EmptyBoxText) + "')");
+                TxtHeader.Attributes.Add("onpaste", "$find('" + this.ClientID + "').CheckMax(" + PostMaxChars + ", '" + HttpUtility.JavaScriptStringEncode(EmptyBoxText) + "')");
             }
 
             CmdHeaderAdd.ID = "AddBlog";
@@ -855,9 +852,9 @@ namespace BELROREN.Web.UI.WebControls
             writer.WriteLine("<div id=\"" + this.ClientID + "\" ");
             if (!string.IsNullOrEmpty(this.FormBackgroundColor))
             {
-                // A missing "#" is added, so "FFEEDD" becomes "#FFEEDD". This changes the stored
-                // property during Render. Named colors such as "red" would also get a "#".
-                if (FormBackgroundColor.IndexOf("#") == -1)
+                // A missing "#" is added to hex digits, so "FFEEDD" becomes "#FFEEDD". This changes
+                // the stored property during Render. Named colors such as "red" stay as they are.
+                if (System.Text.RegularExpressions.Regex.IsMatch(FormBackgroundColor, "^([0-9A-Fa-f]{3}){1,2}$"))
                 {
                     FormBackgroundColor = "#" + FormBackgroundColor;
                 }

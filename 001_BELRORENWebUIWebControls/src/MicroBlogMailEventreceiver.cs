@@ -69,7 +69,7 @@ namespace BELROREN.Web.UI.WebControls {
                 int toSendMode = (int)Subscriber["MB_SendMode"];
                 bool toIsGroup = (bool)Subscriber["MB_IsGroup"];
 
-                Global.Debugtext += "User: " + toUsername + "<br>";
+                if (Global.Debug) Global.Debugtext += "User: " + toUsername + "<br>";
                 // Send mode 2 is skipped here entirely; only modes 0 and 1 can produce mail.
                 if (toSendMode != 2) // not for blog owner
                 {
@@ -89,7 +89,7 @@ namespace BELROREN.Web.UI.WebControls {
                         {
                             // Throws if the name is not a known user of the web.
                             int ResolvedreceiverID =  ThisWeb.AllUsers[toUsername].ID;
-                            string toRealUsername = "Jordan";
+                            string toRealUsername = ThisWeb.AllUsers[toUsername].Name;
                             Subscriber["Title"] = toRealUsername;
                             Subscriber.Update();
                             if (IsRecepient(ResolvedreceiverID, ResolvedAuthorID, toSendMode, strBlogMembers))
@@ -209,23 +209,22 @@ namespace BELROREN.Web.UI.WebControls {
                 headers.Add("body", MMailBody);
                 headers.Add("content-type", "text/html");
 
-            SPUtility.SendEmail(properties.Web, headers, MMailBody);
+            // The mail is sent once: directly only where SharePoint could not send it.
+            if (SPUtility.SendEmail(properties.Web, headers, MMailBody)) return;
 
                         
             /* Start Custom-Email Code */            
             
                 String recMailCust = recMail;
 
-                // A user with no e-mail address gets a placeholder recipient, because the
-                // MailMessage constructor rejects an empty address.
-                if (string.IsNullOrEmpty(recMailCust) ) { recMailCust = "nomail@mailhost.example"; }
+                // A user with no e-mail address gets no mail.
+                if (string.IsNullOrEmpty(recMailCust) ) { return; }
 
-                System.Net.Mail.SmtpClient customMailClient = new System.Net.Mail.SmtpClient();
-                // SPContext.Current is null when the receiver runs outside a web request, so this
-                // line needs a request context.
-                customMailClient.Host = SPContext.Current.Site.WebApplication.OutboundMailServiceInstance.Server.Address;
+                using System.Net.Mail.SmtpClient customMailClient = new System.Net.Mail.SmtpClient();
+                // The event's web gives the mail server also where the receiver runs outside a web request.
+                customMailClient.Host = properties.Web.Site.WebApplication.OutboundMailServiceInstance.Server.Address;
                 
-                System.Net.Mail.MailMessage eailMessage = new System.Net.Mail.MailMessage("sender@mailhost.example", recMailCust, "Bla:" + subject, MMailBody);
+                using System.Net.Mail.MailMessage eailMessage = new System.Net.Mail.MailMessage("sender@mailhost.example", recMailCust, subject, MMailBody);
                 eailMessage.IsBodyHtml = true;
                 customMailClient.Send(eailMessage);
 

@@ -886,8 +886,7 @@ namespace BELROREN.Web.UI.WebControls
             Blog.ImageUpload = "/_layouts/images/MicroBlogPlus/cam.png";
 
             Blog.SubBlogAll = SubBlogAll;
-            // SubBlogRecent is given the collapsed text, not the SubBlogRecent resource.
-            Blog.SubBlogRecent = SubBlogCollapsed;
+            Blog.SubBlogRecent = SubBlogRecent;
             Blog.SubBlogCollapsed = SubBlogCollapsed;
 
             Blog.RecentDiscussion = RecentDiscussion;
@@ -1052,16 +1051,17 @@ namespace BELROREN.Web.UI.WebControls
                 if (identifier.IndexOf("[Params.") != -1)
                 {
                     // "[Params.CurrentUserID]" is resolved from the current user before the
-                    // generic loop runs. Otherwise the loop would treat "CurrentUserID" as a
-                    // request parameter name.
-                    identifier = identifier.Replace("[Params.CurrentUserID]", SPContext.Current.Web.CurrentUser.ID.ToString());
-                    // Each pass replaces the first remaining "[Params." token with the request
-                    // parameter of that name, so the loop ends only once no such token is left. A
-                    // missing parameter is replaced by nothing, because concatenating a null
+                    // generic loop runs, as 0 for an anonymous visitor. Otherwise the loop would
+                    // treat "CurrentUserID" as a request parameter name.
+                    identifier = identifier.Replace("[Params.CurrentUserID]", (SPContext.Current.Web.CurrentUser == null ? 0 : SPContext.Current.Web.CurrentUser.ID).ToString());
+                    // Each pass replaces the first "[Params." token after the last substituted value
+                    // with the request parameter of that name, so a value is never expanded again.
+                    // A missing parameter is replaced by nothing, because concatenating a null
                     // string adds no characters.
-                    while (identifier.IndexOf("[Params.") != -1)
+                    int next = 0;
+                    while (identifier.IndexOf("[Params.", next) != -1)
                     {
-                        int leftPos = identifier.IndexOf("[Params.");
+                        int leftPos = identifier.IndexOf("[Params.", next);
                         int rightPos = identifier.IndexOf("]", leftPos);
 
                         string leftString = identifier.Substring(0, leftPos);
@@ -1074,14 +1074,16 @@ namespace BELROREN.Web.UI.WebControls
                         string getValue = HttpContext.Current.Request.Params[getVar];
 
                         identifier = leftString + getValue + rightString;
+                        next = (leftString + getValue).Length;
                     }
                 }
 
                 if (identifier.IndexOf("[Blog.") != -1)
                 {
-                    while (identifier.IndexOf("[Blog.") != -1)
+                    int next = 0;
+                    while (identifier.IndexOf("[Blog.", next) != -1)
                     {
-                        int leftPos = identifier.IndexOf("[Blog.");
+                        int leftPos = identifier.IndexOf("[Blog.", next);
                         int rightPos = identifier.IndexOf("]", leftPos);
 
                         string leftString = identifier.Substring(0, leftPos);
@@ -1094,6 +1096,7 @@ namespace BELROREN.Web.UI.WebControls
                         string getValue = HttpContext.Current.Request.FilePath + "-" + HttpContext.Current.Request.Params[getVar];
 
                         identifier = leftString + getValue + rightString;
+                        next = (leftString + getValue).Length;
                     }
                 }
             }
@@ -1126,8 +1129,8 @@ namespace BELROREN.Web.UI.WebControls
 
         /// <summary>
         /// A diagnostic view selected by request parameters. "ShowUserInformationListInfo=1" lists
-        /// the fields of the user information list, and "ShowUserInformationListSample=1" shows at
-        /// most 20 users.
+        /// the fields of the user information list, and "ShowUserInformationListSample=1" shows a
+        /// site collection administrator at most 20 users.
         /// </summary>
         protected void ShowUserInformationListInfo()
         {
@@ -1162,7 +1165,7 @@ namespace BELROREN.Web.UI.WebControls
 
                 this.Controls.Add(t);
             }
-            if (HttpContext.Current.Request.Params["ShowUserInformationListSample"] == "1")
+            if (HttpContext.Current.Request.Params["ShowUserInformationListSample"] == "1" && SPContext.Current.Web.UserIsSiteAdmin)
             {
                 SPWeb web = SPContext.Current.Web;
                 SPListCollection lists = web.Lists;
@@ -1186,11 +1189,11 @@ namespace BELROREN.Web.UI.WebControls
                     // whole user list.
                     if (Iterator >= 20) break;
                     tr = new TableRow();
-                    tr.Cells.Add(new TableCell() { Text = userItem.GetFormattedValue("FirstName") });
-                    tr.Cells.Add(new TableCell() { Text = userItem.GetFormattedValue("LastName") });
-                    tr.Cells.Add(new TableCell() { Text = userItem.GetFormattedValue("Name") });
-                    tr.Cells.Add(new TableCell() { Text = userItem.GetFormattedValue("UserName") });
-                    tr.Cells.Add(new TableCell() { Text = userItem.GetFormattedValue("Picture") });
+                    tr.Cells.Add(new TableCell() { Text = HttpUtility.HtmlEncode(userItem.GetFormattedValue("FirstName")) });
+                    tr.Cells.Add(new TableCell() { Text = HttpUtility.HtmlEncode(userItem.GetFormattedValue("LastName")) });
+                    tr.Cells.Add(new TableCell() { Text = HttpUtility.HtmlEncode(userItem.GetFormattedValue("Name")) });
+                    tr.Cells.Add(new TableCell() { Text = HttpUtility.HtmlEncode(userItem.GetFormattedValue("UserName")) });
+                    tr.Cells.Add(new TableCell() { Text = HttpUtility.HtmlEncode(userItem.GetFormattedValue("Picture")) });
                     t.Rows.Add(tr);
                     Iterator++;
                 }
@@ -1376,6 +1379,8 @@ namespace BELROREN.Web.UI.WebControls
         {
             #region if is master
             SPWeb web = GetWeb();
+            // An anonymous visitor is a guest, in neither list.
+            if (web.CurrentUser == null) return MicroBlogUserType.NormalUser;
             if (!string.IsNullOrEmpty(Masters))
             {
                 // A space after a comma becomes part of the next entry, so it will not match a
@@ -1470,9 +1475,7 @@ namespace BELROREN.Web.UI.WebControls
 
             if (ShowRating)
             {
-                // The tags at the end of this row are written as "<td><tr>" rather than closing
-                // tags.
-                template += "<tr><td>[Row.FeatureBar]<td><tr>";
+                template += "<tr><td>[Row.FeatureBar]</td></tr>";
             }
 
             template += "</table>";
@@ -1612,7 +1615,8 @@ namespace BELROREN.Web.UI.WebControls
         /// <summary>
         /// Creates any missing lists first and then adds fields that later versions of the lists
         /// need. The field checks rely on the lists existing, so this order matters. Each creation
-        /// step runs elevated so that users without manage rights can trigger it.
+        /// step runs elevated so that users without manage rights can trigger it, on a web it opens
+        /// inside the elevation, because the context web keeps the user's rights.
         /// </summary>
         protected void CheckLists()
         {
@@ -1683,7 +1687,8 @@ namespace BELROREN.Web.UI.WebControls
 
         protected void AddMicroBlogList()
         {
-            SPWeb web = GetWeb();
+            using SPSite site = new SPSite(GetWeb().Url);
+            using SPWeb web = site.OpenWeb();
             SPListCollection lists = web.Lists;
 
             web.AllowUnsafeUpdates = true;
@@ -1713,7 +1718,8 @@ namespace BELROREN.Web.UI.WebControls
 
         protected void AddMicroBlogRatingList()
         {
-            SPWeb web = GetWeb();
+            using SPSite site = new SPSite(GetWeb().Url);
+            using SPWeb web = site.OpenWeb();
             SPListCollection lists = web.Lists;
 
             web.AllowUnsafeUpdates = true;
@@ -1731,7 +1737,8 @@ namespace BELROREN.Web.UI.WebControls
 
         protected void AddMicroBlogFollowersList()
         {
-            SPWeb web = GetWeb();
+            using SPSite site = new SPSite(GetWeb().Url);
+            using SPWeb web = site.OpenWeb();
             SPListCollection lists = web.Lists;
 
             web.AllowUnsafeUpdates = true;
@@ -1753,7 +1760,8 @@ namespace BELROREN.Web.UI.WebControls
 
         protected void AddNewSubEntryField()
         {
-            SPWeb web = GetWeb();
+            using SPSite site = new SPSite(GetWeb().Url);
+            using SPWeb web = site.OpenWeb();
 
             SPList lst = web.Lists["MicroBlog"];
             web.AllowUnsafeUpdates = true;
@@ -1764,7 +1772,8 @@ namespace BELROREN.Web.UI.WebControls
 
         protected void AddRatingField()
         {
-            SPWeb web = GetWeb();
+            using SPSite site = new SPSite(GetWeb().Url);
+            using SPWeb web = site.OpenWeb();
 
             SPList lst = web.Lists["MicroBlog"];
             web.AllowUnsafeUpdates = true;
@@ -1775,7 +1784,8 @@ namespace BELROREN.Web.UI.WebControls
 
         protected void AddUserIdField()
         {
-            SPWeb web = GetWeb();
+            using SPSite site = new SPSite(GetWeb().Url);
+            using SPWeb web = site.OpenWeb();
 
             SPList lst = web.Lists["MicroBlog"];
             web.AllowUnsafeUpdates = true;
@@ -1786,7 +1796,8 @@ namespace BELROREN.Web.UI.WebControls
 
         protected void AddSiteUrlField()
         {
-            SPWeb web = GetWeb();
+            using SPSite site = new SPSite(GetWeb().Url);
+            using SPWeb web = site.OpenWeb();
 
             SPList lstflwrs = web.Lists["MicroBlogFollowers"];
             web.AllowUnsafeUpdates = true;
@@ -1797,7 +1808,8 @@ namespace BELROREN.Web.UI.WebControls
 
         protected void AddIdentifierField()
         {
-            SPWeb web = GetWeb();
+            using SPSite site = new SPSite(GetWeb().Url);
+            using SPWeb web = site.OpenWeb();
 
             SPList lstflwrs = web.Lists["MicroBlogFollowers"];
             web.AllowUnsafeUpdates = true;
@@ -1853,12 +1865,9 @@ namespace BELROREN.Web.UI.WebControls
             }
             else
             {
-                // The SPSite is disposed when the using block ends, while the web taken from its
-                // AllWebs is returned to the caller.
-                using (SPSite remoteSite = new SPSite(SPContext.Current.Web.Url))
-                {
-                    return remoteSite.AllWebs[ListAccessLink];
-                }
+                // The web is opened from the context site, which SharePoint closes with the
+                // webs it opened when the request ends.
+                return SPContext.Current.Site.AllWebs[ListAccessLink];
             }
         }
         #endregion

@@ -30,8 +30,8 @@ namespace MicroBlogPlus
                 query.Query = "<Where><And><Eq><FieldRef Name=\"MB_MasterBlogID\"/><Value Type=\"Integer\">0</Value></Eq><Eq><FieldRef Name=\"MB_Identifier\"/><Value Type=\"Text\">"+siteID+"</Value></Eq></And></Where>";
                 SPListItemCollection items = list.GetItems(query);
 
-                // notify the moderator of this discussion
-                if (items.Count == 1)
+                // notify the moderator of this discussion (once, also where the owner row is duplicated)
+                if (items.Count > 0)
                 {
                     SPListItem item = items[0];
                     string email = Convert.ToString(((SPItem)item)["MB_UserEmail"]);
