@@ -95,12 +95,7 @@ namespace Microsoft.SharePoint
         internal void Remove(SPListItem item) { items.Remove(item); }
     }
 
-    public abstract class SPItem
-    {
-        public abstract object this[string fieldName] { get; set; }
-    }
-
-    public class SPListItem : SPItem
+    public class SPListItem
     {
         private readonly Dictionary<string, object> values = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
 
@@ -110,7 +105,7 @@ namespace Microsoft.SharePoint
         public int ID { get; private set; }
 
         /// <summary>Values are read and written by a field's internal name or title; a name the list lacks throws.</summary>
-        public override object this[string fieldName]
+        public object this[string fieldName]
         {
             get
             {

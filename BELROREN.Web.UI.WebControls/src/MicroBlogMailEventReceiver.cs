@@ -215,16 +215,14 @@ namespace BELROREN.Web.UI.WebControls {
                         
             /* Start Custom-Email Code */            
             
-                String recMailCust = recMail;
-
                 // A user with no e-mail address gets no mail.
-                if (string.IsNullOrEmpty(recMailCust) ) { return; }
+                if (string.IsNullOrEmpty(recMail) ) { return; }
 
                 using System.Net.Mail.SmtpClient customMailClient = new System.Net.Mail.SmtpClient();
                 // The event's web gives the mail server also where the receiver runs outside a web request.
                 customMailClient.Host = properties.Web.Site.WebApplication.OutboundMailServiceInstance.Server.Address;
                 
-                using System.Net.Mail.MailMessage eailMessage = new System.Net.Mail.MailMessage("sender@mailhost.example", recMailCust, subject, MMailBody);
+                using System.Net.Mail.MailMessage eailMessage = new System.Net.Mail.MailMessage("sender@mailhost.example", recMail, subject, MMailBody);
                 eailMessage.IsBodyHtml = true;
                 customMailClient.Send(eailMessage);
 

@@ -854,8 +854,7 @@ namespace BELROREN.Web.UI.WebControls
             Blog.MasterBlogTemplate = GetMasterTemplate();
             Blog.SlaveBlogTemplate = GetSubTemplate();
             Blog.SlaveFormTemplate = GetFormTemplate();
-            string Identifier1 = GetIdentifier(Identifier1Template);
-            Blog.Identifier1 = Identifier1;
+            Blog.Identifier1 = GetIdentifier(Identifier1Template);
             // Only the first identifier comes from settings; the second and third are the fixed
             // values "2" and "3".
             Blog.Identifier2 = "2";
@@ -972,8 +971,7 @@ namespace BELROREN.Web.UI.WebControls
 
                 // The profile lookup runs elevated, presumably because reading the user profile
                 // store may need rights the current user does not have.
-                SPSecurity.CodeToRunElevated userMailGetter = new SPSecurity.CodeToRunElevated(GetUserEmail);
-                SPSecurity.RunWithElevatedPrivileges(userMailGetter);
+                SPSecurity.RunWithElevatedPrivileges(GetUserEmail);
                 Blog.AllowPictures = AllowPictures;
                 Blog.ShowFollows = ShowFollows;
                 Blog.ShowOtherFollowers = ShowOtherFollowers;
@@ -1000,8 +998,7 @@ namespace BELROREN.Web.UI.WebControls
                 // GetWeb, so ViewName must name a view of that list.
                 Blog.ViewQuery = string.IsNullOrEmpty(ViewName) ? "" : webToUse.Lists["MicroBlog"].Views[ViewName].Query;
 
-                SPSecurity.CodeToRunElevated loadMicroBlogUsers = new SPSecurity.CodeToRunElevated(LoadMicroBlogUsers);
-                SPSecurity.RunWithElevatedPrivileges(loadMicroBlogUsers);
+                SPSecurity.RunWithElevatedPrivileges(LoadMicroBlogUsers);
 
                 this.Controls.Add(Blog);
             }
@@ -1137,7 +1134,6 @@ namespace BELROREN.Web.UI.WebControls
             if (HttpContext.Current.Request.Params["ShowUserInformationListInfo"] == "1")
             {
                 SPWeb web = GetWeb();
-                SPListCollection lists = web.Lists;
                 SPList userInformationLst = web.SiteUserInfoList;
 
                 Table t = new Table();
@@ -1168,7 +1164,6 @@ namespace BELROREN.Web.UI.WebControls
             if (HttpContext.Current.Request.Params["ShowUserInformationListSample"] == "1" && SPContext.Current.Web.UserIsSiteAdmin)
             {
                 SPWeb web = SPContext.Current.Web;
-                SPListCollection lists = web.Lists;
                 SPList userInformationLst = web.SiteUserInfoList;
 
                 Table t = new Table();
@@ -1625,20 +1620,17 @@ namespace BELROREN.Web.UI.WebControls
 
             if (!ListExists("MicroBlog", lists))
             {
-                SPSecurity.CodeToRunElevated AddMicroBlogListDelegate = new SPSecurity.CodeToRunElevated(AddMicroBlogList);
-                SPSecurity.RunWithElevatedPrivileges(AddMicroBlogListDelegate);
+                SPSecurity.RunWithElevatedPrivileges(AddMicroBlogList);
             }
 
             if (!ListExists("MicroBlogRating", lists))
             {
-                SPSecurity.CodeToRunElevated AddMicroBlogRatingListDelegate = new SPSecurity.CodeToRunElevated(AddMicroBlogRatingList);
-                SPSecurity.RunWithElevatedPrivileges(AddMicroBlogRatingListDelegate);
+                SPSecurity.RunWithElevatedPrivileges(AddMicroBlogRatingList);
             }
 
             if (!ListExists("MicroBlogFollowers", lists))
             {
-                SPSecurity.CodeToRunElevated AddMicroBlogFollowersListDelegate = new SPSecurity.CodeToRunElevated(AddMicroBlogFollowersList);
-                SPSecurity.RunWithElevatedPrivileges(AddMicroBlogFollowersListDelegate);
+                SPSecurity.RunWithElevatedPrivileges(AddMicroBlogFollowersList);
             }
 
             // A failure while checking or adding fields is silently ignored, so rendering
@@ -1649,34 +1641,29 @@ namespace BELROREN.Web.UI.WebControls
 
                 if (!mbList.Fields.ContainsField("MB_NewSubEntry"))
                 {
-                    SPSecurity.CodeToRunElevated AddNewSubEntryFieldDelegate = new SPSecurity.CodeToRunElevated(AddNewSubEntryField);
-                    SPSecurity.RunWithElevatedPrivileges(AddNewSubEntryFieldDelegate);
+                    SPSecurity.RunWithElevatedPrivileges(AddNewSubEntryField);
                 }
 
                 if (!mbList.Fields.ContainsField("MB_Rating"))
                 {
-                    SPSecurity.CodeToRunElevated AddRatingFieldDelegate = new SPSecurity.CodeToRunElevated(AddRatingField);
-                    SPSecurity.RunWithElevatedPrivileges(AddRatingFieldDelegate);
+                    SPSecurity.RunWithElevatedPrivileges(AddRatingField);
                 }
 
                 if (!mbList.Fields.ContainsField("MB_UserID"))
                 {
-                    SPSecurity.CodeToRunElevated AddUserIdFieldDelegate = new SPSecurity.CodeToRunElevated(AddUserIdField);
-                    SPSecurity.RunWithElevatedPrivileges(AddUserIdFieldDelegate);
+                    SPSecurity.RunWithElevatedPrivileges(AddUserIdField);
                 }
 
                 SPList mbfList = lists["MicroBlogFollowers"];
 
                 if (!mbfList.Fields.ContainsField("MB_SiteURL"))
                 {
-                    SPSecurity.CodeToRunElevated AddSiteUrlFieldDelegate = new SPSecurity.CodeToRunElevated(AddSiteUrlField);
-                    SPSecurity.RunWithElevatedPrivileges(AddSiteUrlFieldDelegate);
+                    SPSecurity.RunWithElevatedPrivileges(AddSiteUrlField);
                 }
 
                 if (!mbfList.Fields.ContainsField("MB_Identifier"))
                 {
-                    SPSecurity.CodeToRunElevated AddIdentifierFieldDelegate = new SPSecurity.CodeToRunElevated(AddIdentifierField);
-                    SPSecurity.RunWithElevatedPrivileges(AddIdentifierFieldDelegate);
+                    SPSecurity.RunWithElevatedPrivileges(AddIdentifierField);
                 }
             }
             catch

@@ -15,18 +15,12 @@ namespace MicroBlogPlus
         {
             base.ApplyChanges();
             EnsureChildControls();
-            if (this.WebPartToEdit != null) {
-                MicroBlogPlus.MicroBlogPlus plus = (MicroBlogPlus.MicroBlogPlus)this.WebPartToEdit;
-            }
             return true;
         }
 
         public override void SyncChanges() {
             base.SyncChanges();
             EnsureChildControls();
-            if (this.WebPartToEdit != null) {
-                MicroBlogPlus.MicroBlogPlus plus = (MicroBlogPlus.MicroBlogPlus)this.WebPartToEdit;
-            }
         }
 
         

@@ -19,7 +19,7 @@ namespace MicroBlogPlus
         public override void ItemAdded(SPItemEventProperties properties)
         {
             base.ItemAdded(properties);
-            string siteID = System.Security.SecurityElement.Escape(((SPItem)properties.ListItem)["MB_Identifier_1"].ToString());
+            string siteID = System.Security.SecurityElement.Escape(properties.ListItem["MB_Identifier_1"].ToString());
           
 
             // get follower list
@@ -34,7 +34,7 @@ namespace MicroBlogPlus
                 if (items.Count > 0)
                 {
                     SPListItem item = items[0];
-                    string email = Convert.ToString(((SPItem)item)["MB_UserEmail"]);
+                    string email = Convert.ToString(item["MB_UserEmail"]);
                     if (!string.IsNullOrEmpty(email))
                     {
                         string body = this.GetTemplate(properties, item, MessageType.Master);
@@ -50,7 +50,7 @@ namespace MicroBlogPlus
                 {
                     foreach (SPListItem item in items)
                     {
-                        string email = Convert.ToString(((SPItem)item)["MB_UserEmail"]);
+                        string email = Convert.ToString(item["MB_UserEmail"]);
                         if (!string.IsNullOrEmpty(email))
                         {
                             string body = this.GetTemplate(properties, item, MessageType.Follower);
@@ -61,10 +61,10 @@ namespace MicroBlogPlus
                 }
 
                 // send mails to all users following the original post
-                if((int)((SPItem)properties.ListItem)["MB_MasterBlogID"] != 0)
+                if((int)properties.ListItem["MB_MasterBlogID"] != 0)
                 {
                     SPQuery query2 = new SPQuery();
-                    query2.Query = "<Where><And><Eq><FieldRef Name='MB_MasterBlogID'/><Value Type='Integer'>" + ((SPItem)properties.ListItem)["MB_MasterBlogID"] + "</Value></Eq><Eq><FieldRef Name=\"MB_Identifier\"/><Value Type=\"Text\">" + siteID + "</Value></Eq></And></Where>";
+                    query2.Query = "<Where><And><Eq><FieldRef Name='MB_MasterBlogID'/><Value Type='Integer'>" + properties.ListItem["MB_MasterBlogID"] + "</Value></Eq><Eq><FieldRef Name=\"MB_Identifier\"/><Value Type=\"Text\">" + siteID + "</Value></Eq></And></Where>";
                     items = list.GetItems(query2);
 
 
@@ -73,7 +73,7 @@ namespace MicroBlogPlus
                     {
                         foreach (SPListItem item in items)
                         {
-                            string email = Convert.ToString(((SPItem)item)["MB_UserEmail"]);
+                            string email = Convert.ToString(item["MB_UserEmail"]);
                             if (!string.IsNullOrEmpty(email))
                             {
                                 string body = this.GetTemplate(properties, item, MessageType.Follower);
@@ -133,15 +133,15 @@ namespace MicroBlogPlus
         {
             // prepare the email
 
-            string link = ((SPItem)item)["MB_SiteURL"] != null ? ((SPItem)item)["MB_SiteURL"].ToString() : "#";
-            string author = this.CutName(((SPItem)properties.ListItem)["Author"].ToString());
+            string link = item["MB_SiteURL"] != null ? item["MB_SiteURL"].ToString() : "#";
+            string author = this.CutName(properties.ListItem["Author"].ToString());
             string followingType = type == MessageType.Follower ? "following" : "moderating";
 
             string body = "";
             body += @"<br>You are "+followingType+ " <a href='" +link+"'>this</a> discussion. There is a new post from "+author+":<br><br><b>";
             
             body += @"<table width=500><tr><td><b>""";
-            body += CutMessage(((SPItem)properties.ListItem)["MB_Message"].ToString());
+            body += CutMessage(properties.ListItem["MB_Message"].ToString());
             body += @"""</b></td></tr></table>";
 
             body += "</b><br><font size=\"-1\">This is an automated message, please do not reply.</font>";

@@ -68,9 +68,7 @@ namespace MicroBlogPlus.MicroBlogPlus
                         CheckLists();
 
                         // Mail notification
-                        SPSecurity.CodeToRunElevated codeToRunElevated = new SPSecurity.CodeToRunElevated(InitializeMailEventReceiver);
-
-                        SPSecurity.RunWithElevatedPrivileges(codeToRunElevated);
+                        SPSecurity.RunWithElevatedPrivileges(InitializeMailEventReceiver);
 
                         // calculate date strings
                         CalculateDates();
@@ -78,8 +76,7 @@ namespace MicroBlogPlus.MicroBlogPlus
                         // Textcolor Override
                         if (!string.IsNullOrEmpty(MicroBlogTextColor))
                         {
-                            string tc = "<style>.GALVEVIK_MicroBlogText {color: #" + MicroBlogTextColor + " !important;}</style>";
-                            Controls.Add(new LiteralControl(tc));
+                            Controls.Add(new LiteralControl("<style>.GALVEVIK_MicroBlogText {color: #" + MicroBlogTextColor + " !important;}</style>"));
                         }
 
                         // display microblog
