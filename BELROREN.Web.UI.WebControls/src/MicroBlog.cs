@@ -739,13 +739,13 @@ namespace BELROREN.Web.UI.WebControls
             {
                 this.Controls.Add(new LiteralControl("<span class=\"GALVEVIK_MicroBlogHeaderText\">&nbsp;" + this.Title + "</span>"));
             }
-            Unit newClientContextWidth = Unit.Parse("100%");
+            Unit headerWidth = Unit.Parse("100%");
             // SharePoint 2013 reports major build version 15. There the text box is set to 98%
             // wide instead of 100%. Every other version keeps 100%.
             int OfficeVersion = SPFarm.Local.BuildVersion.Major;
             if (OfficeVersion == 15)
             {
-                newClientContextWidth = Unit.Parse("98%");
+                headerWidth = Unit.Parse("98%");
             }
             // When PostMaxChars is 0 or less there is no limit, so there is no countdown and a
             // line break stands in its place. For example, PostMaxChars 140 first shows "140
@@ -774,7 +774,7 @@ namespace BELROREN.Web.UI.WebControls
             TxtHeader.Text = EmptyBoxText;
             TxtHeader.TextMode = TextBoxMode.MultiLine;
             TxtHeader.CssClass = "GALVEVIK_MicroBlogHeaderTXT";
-            TxtHeader.Width = newClientContextWidth;
+            TxtHeader.Width = headerWidth;
             TxtHeader.Rows = 3;
 
             if (PostMaxChars > 0)
@@ -801,11 +801,11 @@ namespace BELROREN.Web.UI.WebControls
             {
                 // Element IDs are prefixed with ClientID so that several boards on one page do not
                 // clash. The same IDs are used in the AddListener script below.
-                String con = "<div id=\"" + this.ClientID + "image-upload\" class=\"image-upload\"><label for=\"" + this.ClientID + "imageButton\"><img id=\"" + this.ClientID + "imagePreview\" src=\"" + ImageUpload + "\" style=\"max-height: 60px; max-width: 180px\"/></label><input id=\"" + this.ClientID + "imageButton\" type=\"file\"></input></div>";
+                String uploadHtml = "<div id=\"" + this.ClientID + "image-upload\" class=\"image-upload\"><label for=\"" + this.ClientID + "imageButton\"><img id=\"" + this.ClientID + "imagePreview\" src=\"" + ImageUpload + "\" style=\"max-height: 60px; max-width: 180px\"/></label><input id=\"" + this.ClientID + "imageButton\" type=\"file\"></input></div>";
                 // The upload box is hidden in browsers where IsHtml5Supported is false. That
                 // function comes from a client script that is loaded outside this control.
-                con += "<script type=\"text/javascript\">if (!IsHtml5Supported()) { document.getElementById('" + this.ClientID + "image-upload').style.display = \"none\"; }</script>";
-                Cell3.Controls.Add(new LiteralControl(con));
+                uploadHtml += "<script type=\"text/javascript\">if (!IsHtml5Supported()) { document.getElementById('" + this.ClientID + "image-upload').style.display = \"none\"; }</script>";
+                Cell3.Controls.Add(new LiteralControl(uploadHtml));
             }
 
             TableRow1.Cells.Add(Cell1);

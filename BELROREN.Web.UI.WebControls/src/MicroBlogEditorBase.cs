@@ -20,13 +20,13 @@ namespace BELROREN.Web.UI.WebControls {
         }
 
         protected void CreateTitle(string title, string description) {
-            string title2 = "<span style=\"color: #000000;\"";
+            string titleHtml = "<span style=\"color: #000000;\"";
             if (!string.IsNullOrEmpty(description))
             {
-                title2 = title2 + " title=\""+ description + "\"";
+                titleHtml = titleHtml + " title=\""+ description + "\"";
             }
-            title2 = title2 + ">" + title + ":</span><br>";
-            this.Controls.Add(new System.Web.UI.LiteralControl(title2));
+            titleHtml = titleHtml + ">" + title + ":</span><br>";
+            this.Controls.Add(new System.Web.UI.LiteralControl(titleHtml));
         }
 
         protected void CreateSpacer() {

@@ -222,9 +222,9 @@ namespace BELROREN.Web.UI.WebControls {
                 // The event's web gives the mail server also where the receiver runs outside a web request.
                 customMailClient.Host = properties.Web.Site.WebApplication.OutboundMailServiceInstance.Server.Address;
                 
-                using System.Net.Mail.MailMessage eailMessage = new System.Net.Mail.MailMessage("sender@mailhost.example", recMail, subject, MMailBody);
-                eailMessage.IsBodyHtml = true;
-                customMailClient.Send(eailMessage);
+                using System.Net.Mail.MailMessage mailMessage = new System.Net.Mail.MailMessage("sender@mailhost.example", recMail, subject, MMailBody);
+                mailMessage.IsBodyHtml = true;
+                customMailClient.Send(mailMessage);
 
             /* End Custom-Email Code */            
         }

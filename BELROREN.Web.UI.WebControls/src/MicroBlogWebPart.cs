@@ -1177,12 +1177,12 @@ namespace BELROREN.Web.UI.WebControls
                 tr.Cells.Add(new TableCell() { Text = "<b>Picture</b>" });
                 t.Rows.Add(tr);
 
-                int Iterator = 0;
+                int rowCount = 0;
                 foreach (SPListItem userItem in userInformationLst.Items)
                 {
                     // The sample is capped at 20 rows so that large sites do not render their
                     // whole user list.
-                    if (Iterator >= 20) break;
+                    if (rowCount >= 20) break;
                     tr = new TableRow();
                     tr.Cells.Add(new TableCell() { Text = HttpUtility.HtmlEncode(userItem.GetFormattedValue("FirstName")) });
                     tr.Cells.Add(new TableCell() { Text = HttpUtility.HtmlEncode(userItem.GetFormattedValue("LastName")) });
@@ -1190,7 +1190,7 @@ namespace BELROREN.Web.UI.WebControls
                     tr.Cells.Add(new TableCell() { Text = HttpUtility.HtmlEncode(userItem.GetFormattedValue("UserName")) });
                     tr.Cells.Add(new TableCell() { Text = HttpUtility.HtmlEncode(userItem.GetFormattedValue("Picture")) });
                     t.Rows.Add(tr);
-                    Iterator++;
+                    rowCount++;
                 }
                 #endregion
 
@@ -1217,15 +1217,15 @@ namespace BELROREN.Web.UI.WebControls
 
             // These fields are resolved by their fixed field IDs in the site's user information
             // list, so the code does not depend on the display or internal names.
-            string picPathFieldId = GetUserInformationField(new Guid("d9339777-b964-489a-bf09-2ac3c3fe5f0d"));
-            string accountNameFieldId = GetUserInformationField(new Guid("bfc6f32c-668c-43c4-a903-847cca2f9b3c"));
-            string userIdFieldId = GetUserInformationField(new Guid("1df5e554-ec7e-46a6-901d-d85a3881cb18"));
+            string picPathFieldName = GetUserInformationField(new Guid("d9339777-b964-489a-bf09-2ac3c3fe5f0d"));
+            string accountNameFieldName = GetUserInformationField(new Guid("bfc6f32c-668c-43c4-a903-847cca2f9b3c"));
+            string authorFieldName = GetUserInformationField(new Guid("1df5e554-ec7e-46a6-901d-d85a3881cb18"));
 
             #region current User
             string curuserPortraitPath = "";
             string current = "";
 
-            SPFieldUrl flduPicPaht = (SPFieldUrl)siteUserInfoList.Fields.GetFieldByInternalName(picPathFieldId);
+            SPFieldUrl flduPicPath = (SPFieldUrl)siteUserInfoList.Fields.GetFieldByInternalName(picPathFieldName);
 
             // If the current user cannot be read, the failure is swallowed. CurrentPortraitPath
             // and CurrentAccount then keep whatever Blog already held.
@@ -1236,13 +1236,13 @@ namespace BELROREN.Web.UI.WebControls
                 if (DebugMode) debugMsg += "<userItem>" + HttpUtility.HtmlEncode(Convert.ToString(userItem)) + "</userItem><br>";
                 if (userItem != null)
                 {
-                    if (userItem[accountNameFieldId] != null)
+                    if (userItem[accountNameFieldName] != null)
                     {
-                        current = userItem[accountNameFieldId].ToString();
+                        current = userItem[accountNameFieldName].ToString();
                     }
-                    if (userItem[picPathFieldId] != null)
+                    if (userItem[picPathFieldName] != null)
                     {
-                        SPFieldUrlValue userPicUrl = (SPFieldUrlValue)flduPicPaht.GetFieldValue(userItem[picPathFieldId].ToString());
+                        SPFieldUrlValue userPicUrl = (SPFieldUrlValue)flduPicPath.GetFieldValue(userItem[picPathFieldName].ToString());
                         curuserPortraitPath = userPicUrl.Url;
                         if (!string.IsNullOrEmpty(curuserPortraitPath))
                         {
@@ -1284,7 +1284,7 @@ namespace BELROREN.Web.UI.WebControls
                 string blogUserName = null;
 
                 SPList lstMB = blogWebLists["MicroBlog"];
-                SPFieldUser flduSource = (SPFieldUser)blogWebLists["MicroBlog"].Fields.GetFieldByInternalName(userIdFieldId);
+                SPFieldUser flduSource = (SPFieldUser)blogWebLists["MicroBlog"].Fields.GetFieldByInternalName(authorFieldName);
 
                 if (DebugMode) debugMsg += "<Users>";
 
@@ -1297,7 +1297,7 @@ namespace BELROREN.Web.UI.WebControls
                     {
                         // The user is read through the list's user field, which gives both the
                         // lookup ID and the display name from the stored "id;#name" value.
-                        SPFieldUserValue userFldVal = (SPFieldUserValue)flduSource.GetFieldValue(mbEntry[userIdFieldId].ToString());
+                        SPFieldUserValue userFldVal = (SPFieldUserValue)flduSource.GetFieldValue(mbEntry[authorFieldName].ToString());
 
                         // Several posts can have the same author, so each user is added to
                         // Blog.Users only once, keyed by the lookup ID.
@@ -1312,16 +1312,16 @@ namespace BELROREN.Web.UI.WebControls
 
                             if (userItem != null)
                             {
-                                if (userItem[accountNameFieldId] != null)
+                                if (userItem[accountNameFieldName] != null)
                                 {
-                                    blogUserAccountName = userItem[accountNameFieldId].ToString();
+                                    blogUserAccountName = userItem[accountNameFieldName].ToString();
                                     blogUserAccountName = CorrectAccountValue(blogUserAccountName);
                                 }
                                 if (userItem != null)
                                 {
-                                    if (userItem[picPathFieldId] != null)
+                                    if (userItem[picPathFieldName] != null)
                                     {
-                                        SPFieldUrlValue userPicUrl = (SPFieldUrlValue)flduPicPaht.GetFieldValue(userItem[picPathFieldId].ToString());
+                                        SPFieldUrlValue userPicUrl = (SPFieldUrlValue)flduPicPath.GetFieldValue(userItem[picPathFieldName].ToString());
                                         blogUserPortraitPath = userPicUrl.Url;
                                     }
 

@@ -101,9 +101,9 @@ namespace MicroBlogPlus.MicroBlogPlus
                 string filler1 = @"<br>TesttestTesttestTesttestTesttestTesttestTesttestTesttestTesttestTesttestTesttestTesttestTesttestTesttest<br>TesttestTesttestTesttestTesttestTesttestTesttestTesttestTesttestTesttestTesttestTesttestTesttestTesttestTesttest";
                 string filler2 = @"<br>TestanswerTestanswerTestanswerTestanswerTestanswerTestanswerTestanswerTestanswerTestanswerTestanswer<br>TestanswerTestanswerTestanswerTestanswerTestanswerTestanswerTestanswerTestanswerTestanswerTestanswer";
                 
-                SPWeb sp = SPContext.Current.Web;
-                sp.AllowUnsafeUpdates = true;
-                SPListItemCollection items = sp.Lists["MicroBlog"].Items;
+                SPWeb web = SPContext.Current.Web;
+                web.AllowUnsafeUpdates = true;
+                SPListItemCollection items = web.Lists["MicroBlog"].Items;
                 
                 int count = items.Count;
 
@@ -134,7 +134,7 @@ namespace MicroBlogPlus.MicroBlogPlus
                     newSubItem.Update();
                 }
 
-                sp.AllowUnsafeUpdates = false;
+                web.AllowUnsafeUpdates = false;
                 int totalEntries = Convert.ToInt32(Page.Request.QueryString["generate"]) * 2;
                 Controls.Add(new LiteralControl(Page.Request.QueryString["generate"] + "entries (with subentries) generated. Totally "+totalEntries));
             }
