@@ -32,7 +32,7 @@ namespace MicroBlogPlus.MicroBlogPlus
                 Controls.Add(new LiteralControl("<style>.GALVEVIK_MicroBlogHeaderText {display: none !Important;}</style>"));
             }
 
-            if ((ContainerMaxHeight) > 0)
+            if (ContainerMaxHeight > 0)
             {
                 Controls.Add(new LiteralControl("<style>.GALVEVIK_Container {overflow-y: auto !important; padding-right: 3px; height: "+ContainerMaxHeight+"px;}</style>"));
             }
